@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using Xunit;
+using Zalvevel.Saber.AimInterp;
+using Zalvevel.Saber.ESI;
+
+// CellCommands and the host's command table are process-wide, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Zalvevel.Saber.ESI.Tests
+{
+    /// <summary>
+    /// Runs script commands as the host does: CellCommands.Create() once, then each command's
+    /// words through the host's command table.
+    /// </summary>
+    internal static class Script
+    {
+        /// <summary>The sample file, copied into the test output beside config/.</summary>
+        public static readonly string SamplePath = Path.Combine(AppContext.BaseDirectory, "data", "sample.vec");
+
+        static Script()
+        {
+            Environment.SetEnvironmentVariable("SABER_HOME", AppContext.BaseDirectory);
+            CellCommands.Create();
+        }
+
+        /// <summary>Runs a command that must succeed and returns its result text.</summary>
+        public static string Ok(params string[] p_Argv)
+        {
+            Assert.True(AimCSCommands.Eval(p_Argv) == 0, AimComp.GetResult());
+            return AimComp.GetResult();
+        }
+
+        /// <summary>Runs a command that must fail and returns its error message.</summary>
+        public static string Error(params string[] p_Argv)
+        {
+            Assert.Equal(1, AimCSCommands.Eval(p_Argv));
+            return AimComp.GetResult();
+        }
+
+        /// <summary>Opens the sample file and returns the new design's uid.</summary>
+        public static string OpenSample()
+        {
+            return Ok("cell:Design", "open", SamplePath);
+        }
+    }
+}
