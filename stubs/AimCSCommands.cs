@@ -23,11 +23,12 @@ namespace Zalvevel.Saber.AimInterp
         }
 
         /// <summary>
-        /// Runs the command registered under p_Argv[0] and returns its code. An unknown name sets
-        /// the error result and returns 1.
+        /// Runs the command registered under p_Argv[0] and returns its code; the result starts
+        /// empty. An unknown name sets the error result and returns 1.
         /// </summary>
         public static int Eval(string[] p_Argv)
         {
+            AimComp.SetResult("");
             Func<string[], int> l_Proc;
             if (!m_commands.TryGetValue(p_Argv[0], out l_Proc))
             {
