@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Xunit;
 using Zalvevel.Saber.AimInterp;
-using Zalvevel.Saber.ESI;
 
 // CellCommands and the host's command table are process-wide, so the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
