@@ -449,8 +449,8 @@ namespace Zalvevel.Saber.ESI
 
                 // Construct input DESIGN from input stream READER.
                 var vec = new Vec(outputDump);
-                // If parsing throws, the finally block still closes both streams. The .dump file
-                // is then left behind and the design is never registered.
+                // If parsing throws, the finally block still closes both streams and removes the
+                // .dump file, and the design is never registered.
                 vec.ReadVec(reader, design);
             }
             finally
@@ -460,11 +460,12 @@ namespace Zalvevel.Saber.ESI
                 if (reader != null)
                     reader.Close();
                 if (outputDump != null)
+                {
                     outputDump.Close();
+                    // Remove name-dump file after read.
+                    File.Delete(p_FilePathName + ".dump");
+                }
             }
-
-            // Remove name-dump file after read.
-            File.Delete(p_FilePathName + ".dump");
 
             // Dictionary.Add throws on a duplicate key. A uid repeated anywhere in the file, even
             // across element kinds or definitions, makes the whole open fail, and the design is
@@ -473,18 +474,17 @@ namespace Zalvevel.Saber.ESI
             {
                 design.Elements.Add(definition.UniqId, definition);
 
-                // Instances, and the port instances reached through signals, are indexed. Port
-                // instances not reachable from any signal are left out of the table and cannot be
-                // looked up.
+                // Instances and their port instances are indexed, so a port instance that no
+                // signal reaches can be looked up too.
                 foreach (CellDefinition.CellInstance instance in definition.CellInstances.Values)
-                    design.Elements.Add(instance.UniqId, instance);
-
-                foreach (CellDefinition.Signal signal in definition.Signals.Values)
                 {
-                    design.Elements.Add(signal.UniqId, signal);
-                    foreach (CellDefinition.PortInstance portInstance in signal.PortInstances.Values)
+                    design.Elements.Add(instance.UniqId, instance);
+                    foreach (CellDefinition.PortInstance portInstance in instance.PortInstances.Values)
                         design.Elements.Add(portInstance.UniqId, portInstance);
                 }
+
+                foreach (CellDefinition.Signal signal in definition.Signals.Values)
+                    design.Elements.Add(signal.UniqId, signal);
 
                 foreach (CellDefinition.Shell shell in definition.Shells.Values)
                     design.Elements.Add(shell.UniqId, shell);

@@ -82,6 +82,33 @@ namespace Zalvevel.Saber.ESI
     }
 
     /// <summary>
+    /// Returns the current element's markup, as XmlReader.ReadOuterXml does, but leaves the reader
+    /// on the element's end tag (or on the element itself when it is self-closing), so that the
+    /// loop's next Read lands on the node that follows instead of skipping it.
+    /// </summary>
+    private string ReadOuterXml()
+    {
+      using (XmlReader l_Subtree = m_reader.ReadSubtree())
+      {
+        l_Subtree.Read();
+        return l_Subtree.ReadOuterXml();
+      }
+    }
+
+    /// <summary>
+    /// Returns the current element's content, as XmlReader.ReadInnerXml does, and leaves the reader
+    /// on the element's end tag, as ReadOuterXml above does.
+    /// </summary>
+    private string ReadInnerXml()
+    {
+      using (XmlReader l_Subtree = m_reader.ReadSubtree())
+      {
+        l_Subtree.Read();
+        return l_Subtree.ReadInnerXml();
+      }
+    }
+
+    /// <summary>
     /// Severity is either Error or Warning, so every schema message, warnings included, aborts the
     /// read with an exception. Combined with ReportValidationWarnings below, a warning is fatal
     /// too.
@@ -130,7 +157,8 @@ namespace Zalvevel.Saber.ESI
     }
 
     /// <summary>
-    /// Echoes the start tag of the current element with its attributes and enters one level deeper.
+    /// Echoes the start tag of the current element with its attributes and, unless it is
+    /// self-closing, enters one level deeper.
     /// Only "id" and "xsi:type" are accepted; any other attribute throws. The id is returned
     /// through p_UniqId, and the element must carry one or this throws after the tag has been
     /// echoed.
@@ -163,10 +191,14 @@ namespace Zalvevel.Saber.ESI
       }
       if (isEmptyElement)
         WriteLineXml(@"/>");
-      WriteLineXml(">");
-      // The depth is raised here, so callers that save m_depth before calling this method return
-      // when it falls back to that saved value.
-      m_depth++;
+      else
+      {
+        WriteLineXml(">");
+        // The depth is raised here, so callers that save m_depth before calling this method return
+        // when it falls back to that saved value. A self-closing element has no end tag to lower
+        // it, so its callers return at once instead.
+        m_depth++;
+      }
       // Moves the reader off the last attribute and back onto the element, so that the caller's
       // next Read continues into the element's children.
       m_reader.MoveToElement();
@@ -190,6 +222,8 @@ namespace Zalvevel.Saber.ESI
       string nodeName = null;
       string shellName = m_reader.Name;
       ProcessAttributes(shellName, out _);
+      if (m_reader.IsEmptyElement)
+        return;
       string nodeValue;
 
       // Each Process loop shares one shape. Simple elements are echoed tag by tag and raise the
@@ -230,9 +264,9 @@ namespace Zalvevel.Saber.ESI
               case "VoltageInformation":
               case "CurrentInformation":
                 Indent(m_depth);
-                // ReadOuterXml returns the whole subtree and leaves the reader after its end tag.
+                // ReadOuterXml returns the whole subtree and leaves the reader on its end tag.
                 // That subtree is never walked here, so it does not change m_depth.
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               case "ApplicanceType":
                 Indent(m_depth);
@@ -321,6 +355,8 @@ namespace Zalvevel.Saber.ESI
       string nodeValue;
       string uniqId;
       ProcessAttributes(m_reader.Name, out uniqId);
+      if (m_reader.IsEmptyElement)
+        return;
 
       while (m_reader.Read())
       {
@@ -367,7 +403,7 @@ namespace Zalvevel.Saber.ESI
               case "CustomProperty":
               case "Description":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               default:
                 throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, pinComponent, m_reader.Name));
@@ -423,6 +459,8 @@ namespace Zalvevel.Saber.ESI
       string housingComponent = m_reader.Name;
       string attributeValue;
       ProcessAttributes(m_reader.Name, out _);
+      if (m_reader.IsEmptyElement)
+        return;
 
       while (m_reader.Read())
       {
@@ -454,7 +492,7 @@ namespace Zalvevel.Saber.ESI
               case "CustomProperty":
               case "Description":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               case "PinComponent":
                 // Identification must precede any PinComponent, because the pins are attached to
@@ -556,7 +594,7 @@ namespace Zalvevel.Saber.ESI
               case "Description":
               case "PowerConsumtion":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               default:
                 throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, eEComponentSpecification, m_reader.Name));
@@ -600,6 +638,8 @@ namespace Zalvevel.Saber.ESI
       string cavity = m_reader.Name;
       string id;
       ProcessAttributes(m_reader.Name, out id);
+      if (m_reader.IsEmptyElement)
+        return;
 
       while (m_reader.Read())
       {
@@ -631,7 +671,7 @@ namespace Zalvevel.Saber.ESI
               case "CustomProperty":
               case "WireAddOn":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               default:
                 throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, cavity, m_reader.Name));
@@ -678,6 +718,8 @@ namespace Zalvevel.Saber.ESI
       string attributeValue;
       // The id is required by ProcessAttributes but is not used afterwards.
       ProcessAttributes(m_reader.Name, out attributeValue);
+      if (m_reader.IsEmptyElement)
+        return;
 
       while (m_reader.Read())
       {
@@ -711,7 +753,7 @@ namespace Zalvevel.Saber.ESI
               case "Coding":
               case "ColorInformation":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               case "SealingType":
                 Indent(m_depth);
@@ -770,6 +812,8 @@ namespace Zalvevel.Saber.ESI
       string signal = m_reader.Name;
       string uniqId;
       ProcessAttributes(m_reader.Name, out uniqId);
+      if (m_reader.IsEmptyElement)
+        return;
 
       while (m_reader.Read())
       {
@@ -802,7 +846,7 @@ namespace Zalvevel.Saber.ESI
               case "CustomProperty":
               case "Description":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               case "SignalForm":
               case "SignalCurve":
@@ -891,6 +935,11 @@ namespace Zalvevel.Saber.ESI
       string componentPort = m_reader.Name;
       string uniqId;
       ProcessAttributes(m_reader.Name, out uniqId);
+      if (m_reader.IsEmptyElement)
+      {
+        p_CellInstance.AddPortInstance(uniqId);
+        return;
+      }
 
       while (m_reader.Read())
       {
@@ -923,7 +972,7 @@ namespace Zalvevel.Saber.ESI
               case "CustomProperty":
               case "Description":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               default:
                 throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, componentPort, m_reader.Name));
@@ -974,6 +1023,8 @@ namespace Zalvevel.Saber.ESI
       string componentNode = m_reader.Name;
       string uniqId;
       ProcessAttributes(m_reader.Name, out uniqId);
+      if (m_reader.IsEmptyElement)
+        return;
 
       while (m_reader.Read())
       {
@@ -1014,7 +1065,7 @@ namespace Zalvevel.Saber.ESI
               case "ChildNode":
               case "Description":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               default:
                 throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, componentNode, m_reader.Name));
@@ -1071,6 +1122,8 @@ namespace Zalvevel.Saber.ESI
       string connectionEnd = m_reader.Name;
       string uniqId;
       ProcessAttributes(m_reader.Name, out uniqId);
+      if (m_reader.IsEmptyElement)
+        return;
 
       while (m_reader.Read())
       {
@@ -1104,7 +1157,7 @@ namespace Zalvevel.Saber.ESI
               case "CustomProperty":
               case "InstallationInstruction":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               default:
                 throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, connectionEnd, m_reader.Name));
@@ -1163,6 +1216,8 @@ namespace Zalvevel.Saber.ESI
       string connection = m_reader.Name;
       string uniqId;
       ProcessAttributes(m_reader.Name, out uniqId);
+      if (m_reader.IsEmptyElement)
+        return;
 
       while (m_reader.Read())
       {
@@ -1199,7 +1254,7 @@ namespace Zalvevel.Saber.ESI
               case "Description":
               case "InstallationInstruction":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               default:
                 throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, connection, m_reader.Name));
@@ -1254,6 +1309,8 @@ namespace Zalvevel.Saber.ESI
       string cavityReference = m_reader.Name;
       string uniqId;
       ProcessAttributes(m_reader.Name, out uniqId);
+      if (m_reader.IsEmptyElement)
+        return;
 
       while (m_reader.Read())
       {
@@ -1284,7 +1341,7 @@ namespace Zalvevel.Saber.ESI
                 break;
               case "CustomProperty":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               default:
                 throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, cavityReference, m_reader.Name));
@@ -1339,6 +1396,8 @@ namespace Zalvevel.Saber.ESI
       string slotReference = m_reader.Name;
       string uniqId;
       ProcessAttributes(m_reader.Name, out uniqId);
+      if (m_reader.IsEmptyElement)
+        return;
 
       while (m_reader.Read())
       {
@@ -1370,7 +1429,7 @@ namespace Zalvevel.Saber.ESI
                 break;
               case "CustomProperty":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               default:
                 throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, slotReference, m_reader.Name));
@@ -1445,7 +1504,7 @@ namespace Zalvevel.Saber.ESI
                 break;
               case "CustomProperty":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               default:
                 throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, connectorHousingRole, m_reader.Name));
@@ -1563,7 +1622,7 @@ namespace Zalvevel.Saber.ESI
           Indent(m_depth);
           // ReadInnerXml also consumes the Role end tag, which never reaches a loop. The closing
           // tag is therefore written by hand and the depth lowered here.
-          WriteXml(m_reader.ReadInnerXml());
+          WriteXml(ReadInnerXml());
           WriteLineXml(@"</Role>");
           m_depth--;
           break;
@@ -1583,6 +1642,8 @@ namespace Zalvevel.Saber.ESI
       string partUsage = m_reader.Name;
       string uniqId;
       ProcessAttributes(m_reader.Name, out uniqId);
+      if (m_reader.IsEmptyElement)
+        return;
 
       while (m_reader.Read())
       {
@@ -1621,7 +1682,7 @@ namespace Zalvevel.Saber.ESI
               case "Description":
               case "InstallationInstruction":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               default:
                 throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, partUsage, m_reader.Name));
@@ -1703,7 +1764,7 @@ namespace Zalvevel.Saber.ESI
               case "SealingClass":
               case "SegmentConnectionPoint":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               default:
                 throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, connectorHousingSpecification, m_reader.Name));
@@ -1789,7 +1850,7 @@ namespace Zalvevel.Saber.ESI
               case "CustomProperty":
               case "Description":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               default:
                 throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, l_SignalSpecification, m_reader.Name));
@@ -1862,7 +1923,7 @@ namespace Zalvevel.Saber.ESI
               case "CustomProperty":
               case "Description":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               case "ComponentNode":
                 ProcessComponentNode();
@@ -1942,7 +2003,7 @@ namespace Zalvevel.Saber.ESI
               case "CustomProperty":
               case "Description":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               default:
                 throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, l_PartUsageSpecification, m_reader.Name));
@@ -2121,7 +2182,7 @@ namespace Zalvevel.Saber.ESI
           Indent(m_depth);
           // ReadInnerXml consumes the Specification end tag. The closing tag is written out here
           // and the depth lowered to match.
-          WriteXml(m_reader.ReadInnerXml());
+          WriteXml(ReadInnerXml());
           WriteLineXml(@"</Specification>");
           m_depth--;
           break;
@@ -2164,12 +2225,18 @@ namespace Zalvevel.Saber.ESI
       }
       if (isEmptyElement)
         WriteLineXml(@"/>");
-      WriteLineXml(">");
-      m_depth++;
+      else
+      {
+        WriteLineXml(">");
+        m_depth++;
+      }
       m_reader.MoveToElement();
 
       if (id == null)
         throw new Exception(String.Format(Vec_Required_id_attribute_is_missing_in__0__, documentVersion));
+      // A self-closing DocumentVersion holds no Specification, so no definition is defined in it.
+      if (isEmptyElement)
+        throw new Exception(String.Format(Vec_ProcessDocumentVersion_CellDefinition_in__0__is_not_defined_, documentVersion));
 
       string documentNumber = null;
       string documentVersionNumber = null;
@@ -2215,7 +2282,7 @@ namespace Zalvevel.Saber.ESI
               case "ItemEquivalence":
               case "SheetOrChapter":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               case "CompanyName":
               case "Contract":
@@ -2340,8 +2407,11 @@ namespace Zalvevel.Saber.ESI
       }
       if (isEmptyElement)
         WriteLineXml(@"/>");
-      WriteLineXml(">");
-      m_depth++;
+      else
+      {
+        WriteLineXml(">");
+        m_depth++;
+      }
       m_reader.MoveToElement();
 
       if (uniqId == null)
@@ -2352,6 +2422,12 @@ namespace Zalvevel.Saber.ESI
       string partVersionNumber = null;
       string partNumber = null;
       string primaryPartType = null;
+      // A self-closing PartVersion is a part whose fields are all null.
+      if (isEmptyElement)
+      {
+        m_design.Parts.Add(uniqId, new Part(companyName, partNumber, partVersionNumber, primaryPartType));
+        return;
+      }
       while (m_reader.Read())
       {
         switch (m_reader.NodeType)
@@ -2390,7 +2466,7 @@ namespace Zalvevel.Saber.ESI
               case "ChangeDescription":
               case "Creation":
                 Indent(m_depth);
-                WriteLineXml(m_reader.ReadOuterXml());
+                WriteLineXml(ReadOuterXml());
                 break;
               case "IsPreferredPart":
                 Indent(m_depth);
@@ -2537,7 +2613,7 @@ namespace Zalvevel.Saber.ESI
                 case "Project":
                 case "Unit":
                   Indent(m_depth);
-                  WriteLineXml(m_reader.ReadOuterXml());
+                  WriteLineXml(ReadOuterXml());
                   break;
                 case "DocumentVersion":
                   ProcessDocumentVersion();
@@ -2568,9 +2644,8 @@ namespace Zalvevel.Saber.ESI
             case XmlNodeType.Whitespace:
               break;
             default:
-              // The message names the file through a cast of the base stream to FileStream, so the
-              // StreamReader is expected to wrap a FileStream.
-              throw new Exception(string.Format(Vec_Found_unexpected_XML_node_type_in__0__of__1_, ((FileStream)p_VecStream.BaseStream).Name, m_reader.NodeType));
+              // The message names the file when the StreamReader wraps a FileStream.
+              throw new Exception(string.Format(Vec_Found_unexpected_XML_node_type_in__0__of__1_, (p_VecStream.BaseStream as FileStream)?.Name, m_reader.NodeType));
           }
         }
       }

@@ -106,6 +106,10 @@ namespace Zalvevel.Saber.ESI.Tests
             Assert.Equal("U1", Ok("cell:PortInstance", "getInstanceReferenceDesignator", l_Design, "cp1"));
             Assert.Equal("P1", Ok("cell:PortInstance", "getPortName", l_Design, "cp1"));
             Assert.Equal("CAN H", Ok("cell:PortInstance", "getSignalName", l_Design, "cp1"));
+
+            // A port instance that no signal reaches is found by its uid too.
+            string l_Unconnected = WithVariant("<ConnectedComponentPort>cp2</ConnectedComponentPort>", "", l_File => Ok("cell:Design", "open", l_File));
+            Assert.Equal("U1", Ok("cell:PortInstance", "getInstanceReferenceDesignator", l_Unconnected, "cp2"));
         }
 
         [Fact]

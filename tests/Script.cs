@@ -42,5 +42,26 @@ namespace Zalvevel.Saber.ESI.Tests
         {
             return Ok("cell:Design", "open", SamplePath);
         }
+
+        /// <summary>
+        /// Writes the sample, with p_Find replaced by p_Replace, to a file in a new folder, runs
+        /// p_Use on the file's path, removes the folder and returns what p_Use returned.
+        /// </summary>
+        public static string WithVariant(string p_Find, string p_Replace, Func<string, string> p_Use)
+        {
+            string l_Folder = Directory.CreateTempSubdirectory().FullName;
+            string l_File = Path.Combine(l_Folder, "variant.vec");
+            string l_Sample = File.ReadAllText(SamplePath);
+            Assert.Contains(p_Find, l_Sample);
+            File.WriteAllText(l_File, l_Sample.Replace(p_Find, p_Replace));
+            try
+            {
+                return p_Use(l_File);
+            }
+            finally
+            {
+                Directory.Delete(l_Folder, true);
+            }
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 using static Zalvevel.Saber.ESI.Tests.Script;
 
@@ -9,13 +10,22 @@ namespace Zalvevel.Saber.ESI.Tests
     /// <summary>The reader and the dump used as a library, and the reader's rules.</summary>
     public class VecTests
     {
-        /// <summary>Reads the sample with p_Vec into a new design.</summary>
-        private static CellDesign Read(Vec p_Vec)
+        private static readonly string Sample = File.ReadAllText(SamplePath);
+
+        /// <summary>Reads p_Xml with p_Vec into a new design.</summary>
+        private static CellDesign Read(Vec p_Vec, string p_Xml)
         {
             var l_Design = new CellDesign();
-            using (var l_Reader = new StreamReader(SamplePath))
+            using (var l_Reader = new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(p_Xml))))
                 p_Vec.ReadVec(l_Reader, l_Design);
             return l_Design;
+        }
+
+        /// <summary>Reads p_Xml and returns the design's dump.</summary>
+        private static string DumpOf(string p_Xml)
+        {
+            CellDesign l_Design = Read(new Vec(), p_Xml);
+            return Written(l_Writer => DesignDump.Dump(l_Design, l_Writer));
         }
 
         /// <summary>Runs p_Write on a writer and returns what it wrote.</summary>
@@ -30,9 +40,7 @@ namespace Zalvevel.Saber.ESI.Tests
         [Fact]
         public void Dump_ShowsEachSection()
         {
-            CellDesign l_Design = Read(new Vec());
-
-            string l_Dump = Written(l_Writer => DesignDump.Dump(l_Design, l_Writer));
+            string l_Dump = DumpOf(Sample);
 
             Assert.Contains("    Port: P1\n        UniqId: pc1\n        ShellName: X1\n        CavityName: 1\n        PortDirection: INPUT\n        ModelType: signal\n", l_Dump);
             Assert.Contains("    Shell: X1\n        UniqId: chs1\n        PartNumber: CONN-123\n", l_Dump);
@@ -44,11 +52,27 @@ namespace Zalvevel.Saber.ESI.Tests
         [Fact]
         public void Echo_ReindentsByFourSpacesALevel()
         {
-            string l_Echo = Written(l_Writer => Read(new Vec(l_Writer)));
+            string l_Echo = Written(l_Writer => Read(new Vec(l_Writer), Sample));
 
             Assert.Contains("\n    <DocumentVersion id=\"d1\">\n        <DocumentNumber>ECU_A</DocumentNumber>\n", l_Echo);
             Assert.Contains("\n                <PinComponent id=\"pc1\">\n                    <Identification>P1</Identification>\n", l_Echo);
             Assert.Contains("\n                <Cavity id=\"cav1\">\n                    <CavityNumber>1</CavityNumber>\n                </Cavity>\n", l_Echo);
+
+            // An element with an id, written self-closing, is echoed as it was.
+            string l_EmptyPort = "<ComponentPort id=\"cp2\"/>";
+            l_Echo = Written(l_Writer => Read(new Vec(l_Writer), Sample.Replace("<ComponentPort id=\"cp2\"><Identification>P2</Identification></ComponentPort>", l_EmptyPort)));
+            Assert.Contains("\n                " + l_EmptyPort + "\n            </ComponentNode>\n", l_Echo);
+        }
+
+        [Theory]
+        [InlineData(@">\s+<", "><")]
+        [InlineData(@"<ComponentPort id=""cp2"">.*?</ComponentPort>", @"<ComponentPort id=""cp2""/>")]
+        public void Dump_IsTheSameForAnEquivalentFile(string p_Pattern, string p_Replacement)
+        {
+            string l_Variant = Regex.Replace(Sample, p_Pattern, p_Replacement);
+
+            Assert.NotEqual(Sample, l_Variant);
+            Assert.Equal(DumpOf(Sample), DumpOf(l_Variant));
         }
 
         [Theory]
@@ -62,19 +86,7 @@ namespace Zalvevel.Saber.ESI.Tests
         [InlineData("vec:WireSpecification", "vec:CableSpecification", "Specification contains unsupported specification type 'vec:CableSpecification'")]
         public void Open_RefusesAFileThatBreaksARule(string p_Find, string p_Replace, string p_Message)
         {
-            string l_Folder = Directory.CreateTempSubdirectory().FullName;
-            string l_File = Path.Combine(l_Folder, "variant.vec");
-            string l_Sample = File.ReadAllText(SamplePath);
-            Assert.Contains(p_Find, l_Sample);
-            File.WriteAllText(l_File, l_Sample.Replace(p_Find, p_Replace));
-            try
-            {
-                Assert.Contains(p_Message, Error("cell:Design", "open", l_File));
-            }
-            finally
-            {
-                Directory.Delete(l_Folder, true);
-            }
+            Assert.Contains(p_Message, WithVariant(p_Find, p_Replace, l_File => Error("cell:Design", "open", l_File)));
         }
     }
 }
