@@ -113,7 +113,7 @@ namespace Zalvevel.Saber.ESI
     /// read with an exception. Combined with ReportValidationWarnings below, a warning is fatal
     /// too.
     /// </summary>
-    private static void settingsValidationEventHandler(object p_Sender, ValidationEventArgs p_E)
+    private static void SettingsValidationEventHandler(object p_Sender, ValidationEventArgs p_E)
     {
       if (p_E.Severity == XmlSeverityType.Error || p_E.Severity == XmlSeverityType.Warning)
       {
@@ -140,7 +140,7 @@ namespace Zalvevel.Saber.ESI
 
       // The handler is attached after Compile. Compile-time schema problems therefore throw
       // directly from Compile and never reach this handler.
-      l_SchemaSettings.ValidationEventHandler +=  settingsValidationEventHandler;
+      l_SchemaSettings.ValidationEventHandler +=  SettingsValidationEventHandler;
       l_SchemaSettings.ValidationFlags |= XmlSchemaValidationFlags.ProcessInlineSchema;
       l_SchemaSettings.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;
 
@@ -220,11 +220,10 @@ namespace Zalvevel.Saber.ESI
       // is written first.
       bool endElementPunctuationMarkPending = false;
       string nodeName = null;
-      string shellName = m_reader.Name;
-      ProcessAttributes(shellName, out _);
+      string behaviour = m_reader.Name;
+      ProcessAttributes(behaviour, out _);
       if (m_reader.IsEmptyElement)
         return;
-      string nodeValue;
 
       // Each Process loop shares one shape. Simple elements are echoed tag by tag and raise the
       // depth. Elements that are only carried through are copied whole with ReadOuterXml. Nested
@@ -240,8 +239,7 @@ namespace Zalvevel.Saber.ESI
               endElementPunctuationMarkPending = false;
             }
             nodeName = m_reader.Name;
-            nodeValue = m_reader.Name;
-            switch (nodeValue)
+            switch (m_reader.Name)
             {
               case "Signal":
               case "ConfigInfo":
@@ -281,7 +279,7 @@ namespace Zalvevel.Saber.ESI
                 }
                 break;
               default:
-                throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, shellName, m_reader.Name));
+                throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, behaviour, m_reader.Name));
             }
             break;
           case XmlNodeType.Text:
@@ -334,7 +332,7 @@ namespace Zalvevel.Saber.ESI
           case XmlNodeType.Whitespace:
             break;
           default:
-            throw new Exception(String.Format(Vec_Found_unexpected_XML_node_type_in__0__of__1_, shellName, m_reader.NodeType));
+            throw new Exception(String.Format(Vec_Found_unexpected_XML_node_type_in__0__of__1_, behaviour, m_reader.NodeType));
         }
       }
     }
@@ -352,7 +350,6 @@ namespace Zalvevel.Saber.ESI
       string identification = null;
       string referencedCavity = null;
       string pinComponent = m_reader.Name;
-      string nodeValue;
       string uniqId;
       ProcessAttributes(m_reader.Name, out uniqId);
       if (m_reader.IsEmptyElement)
@@ -360,8 +357,7 @@ namespace Zalvevel.Saber.ESI
 
       while (m_reader.Read())
       {
-        XmlNodeType nodeType = m_reader.NodeType;
-        switch (nodeType)
+        switch (m_reader.NodeType)
         {
           case XmlNodeType.Element:
             if (endElementPunctuationMarkPending)
@@ -370,8 +366,7 @@ namespace Zalvevel.Saber.ESI
               endElementPunctuationMarkPending = false;
             }
             nodeName = m_reader.Name;
-            nodeValue = m_reader.Name;
-            switch (nodeValue)
+            switch (m_reader.Name)
             {
               case "ReferencedCavity":
               case "Identification":
@@ -454,10 +449,9 @@ namespace Zalvevel.Saber.ESI
       bool endElementPunctuationMarkPending = false;
       // Holds the most recently opened child's name, so that text can be routed to shellName or
       // AddShell.
-      string nodeValueSpecific = null; // only for Identification or HousingSpecification...
+      string nodeName = null; // only for Identification or HousingSpecification...
       string shellName = null;
       string housingComponent = m_reader.Name;
-      string attributeValue;
       ProcessAttributes(m_reader.Name, out _);
       if (m_reader.IsEmptyElement)
         return;
@@ -472,9 +466,8 @@ namespace Zalvevel.Saber.ESI
               WriteLineXml();
               endElementPunctuationMarkPending = false;
             }
-            nodeValueSpecific = m_reader.Name;
-            attributeValue = m_reader.Name;
-            switch (attributeValue)
+            nodeName = m_reader.Name;
+            switch (m_reader.Name)
             {
               case "Identification":
               case "HousingSpecification":
@@ -506,7 +499,7 @@ namespace Zalvevel.Saber.ESI
             }
             break;
           case XmlNodeType.Text:
-            switch (nodeValueSpecific)
+            switch (nodeName)
             {
               case "Identification":
                 shellName = m_reader.Value;
@@ -525,7 +518,7 @@ namespace Zalvevel.Saber.ESI
             WriteXml(m_reader.Value ?? "");
             break;
           case XmlNodeType.EndElement:
-            nodeValueSpecific = null;
+            nodeName = null;
             m_depth--;
             if (!endElementPunctuationMarkPending)
               Indent(m_depth);
@@ -715,9 +708,8 @@ namespace Zalvevel.Saber.ESI
       bool endElementPunctuationMarkPending = false;
 
       string slot = m_reader.Name;
-      string attributeValue;
       // The id is required by ProcessAttributes but is not used afterwards.
-      ProcessAttributes(m_reader.Name, out attributeValue);
+      ProcessAttributes(m_reader.Name, out _);
       if (m_reader.IsEmptyElement)
         return;
 
@@ -1120,8 +1112,7 @@ namespace Zalvevel.Saber.ESI
       int l_DepthAtStart = m_depth;
       bool endElementPunctuationMarkPending = false;
       string connectionEnd = m_reader.Name;
-      string uniqId;
-      ProcessAttributes(m_reader.Name, out uniqId);
+      ProcessAttributes(m_reader.Name, out _);
       if (m_reader.IsEmptyElement)
         return;
 
@@ -1214,8 +1205,7 @@ namespace Zalvevel.Saber.ESI
       Signal l_Signal = null;
 
       string connection = m_reader.Name;
-      string uniqId;
-      ProcessAttributes(m_reader.Name, out uniqId);
+      ProcessAttributes(m_reader.Name, out _);
       if (m_reader.IsEmptyElement)
         return;
 
@@ -1307,8 +1297,7 @@ namespace Zalvevel.Saber.ESI
       string l_ComponentPort = null;
 
       string cavityReference = m_reader.Name;
-      string uniqId;
-      ProcessAttributes(m_reader.Name, out uniqId);
+      ProcessAttributes(m_reader.Name, out _);
       if (m_reader.IsEmptyElement)
         return;
 
@@ -1394,8 +1383,7 @@ namespace Zalvevel.Saber.ESI
       bool endElementPunctuationMarkPending = false;
 
       string slotReference = m_reader.Name;
-      string uniqId;
-      ProcessAttributes(m_reader.Name, out uniqId);
+      ProcessAttributes(m_reader.Name, out _);
       if (m_reader.IsEmptyElement)
         return;
 
@@ -1543,7 +1531,7 @@ namespace Zalvevel.Saber.ESI
     void ProcessRole()
     {
       string roleSpecificationType = null;
-      bool isNotProcessed = false;
+      bool isUnsupportedType = false;
       string roleName = m_reader.Name;
 
       Indent(m_depth);
@@ -1573,10 +1561,10 @@ namespace Zalvevel.Saber.ESI
                 case "vec:TerminalRole":
                 case "vec:WireProtectionRole":
                 case "vec:WireRole":
-                  isNotProcessed = false;
+                  isUnsupportedType = false;
                   break;
                 default:
-                  isNotProcessed = true;
+                  isUnsupportedType = true;
                   break;
               }
               break;
@@ -1591,9 +1579,9 @@ namespace Zalvevel.Saber.ESI
         WriteLineXml(@"/>");
         return;
       }
-      // For copied-through roles, the inner XML follows directly after ">" on the same line.
-      // Otherwise a newline follows.
-      if (isNotProcessed)
+      // An unsupported type, which throws below, gets no newline after ">". Parsed and
+      // copied-through roles get one.
+      if (isUnsupportedType)
         WriteXml(">");
       else
         WriteLineXml(">");
@@ -1640,8 +1628,7 @@ namespace Zalvevel.Saber.ESI
       bool endElementPunctuationMarkPending = false;
 
       string partUsage = m_reader.Name;
-      string uniqId;
-      ProcessAttributes(m_reader.Name, out uniqId);
+      ProcessAttributes(m_reader.Name, out _);
       if (m_reader.IsEmptyElement)
         return;
 
@@ -2042,9 +2029,9 @@ namespace Zalvevel.Saber.ESI
     /// </summary>
     void ProcessSpecification()
     {
-      string specification = null;
+      string specificationType = null;
       bool isNotProcessed = false;
-      string p_UniqId = null;
+      string uniqId = null;
       string specificationName = m_reader.Name;
 
       Indent(m_depth);
@@ -2057,11 +2044,11 @@ namespace Zalvevel.Saber.ESI
           switch (m_reader.Name)
           {
             case "id":
-              p_UniqId = m_reader.Value;
+              uniqId = m_reader.Value;
               break;
             case "xsi:type":
-              specification = m_reader.Value;
-              switch (specification)
+              specificationType = m_reader.Value;
+              switch (specificationType)
               {
                 case "vec:EEComponentSpecification":
                 case "vec:ConnectorHousingSpecification":
@@ -2096,13 +2083,13 @@ namespace Zalvevel.Saber.ESI
       m_depth++;
       m_reader.MoveToElement();
 
-      switch (specification)
+      switch (specificationType)
       {
         case "vec:EEComponentSpecification":
           ProcessEEComponentSpecification();
           return;
         case "vec:ConnectorHousingSpecification":
-          ProcessConnectorHousingSpecification(p_UniqId);
+          ProcessConnectorHousingSpecification(uniqId);
           return;
         case "vec:SignalSpecification":
           ProcessSignalSpecification();
@@ -2187,7 +2174,7 @@ namespace Zalvevel.Saber.ESI
           m_depth--;
           break;
         default:
-          throw new Exception(String.Format(Vec__0__contains_unsupported_specification_type___1_, specificationName, specification));
+          throw new Exception(String.Format(Vec__0__contains_unsupported_specification_type___1_, specificationName, specificationType));
       }
     }
 
@@ -2240,7 +2227,7 @@ namespace Zalvevel.Saber.ESI
 
       string documentNumber = null;
       string documentVersionNumber = null;
-      string nodeValue = null;
+      string nodeName = null;
       // COMPONENT is the default when no DocumentType text has been read before the first
       // Specification.
       CellTypeEnum cellType = CellTypeEnum.COMPONENT;
@@ -2254,7 +2241,7 @@ namespace Zalvevel.Saber.ESI
               WriteLineXml();
               endElementPunctuationMarkPending = false;
             }
-            nodeValue = m_reader.Name;
+            nodeName = m_reader.Name;
             switch (m_reader.Name)
             {
               case "DocumentNumber":
@@ -2320,7 +2307,7 @@ namespace Zalvevel.Saber.ESI
             }
             break;
           case XmlNodeType.Text:
-            switch (nodeValue)
+            switch (nodeName)
             {
               case "DocumentType":
                 switch (m_reader.Value)
@@ -2334,7 +2321,7 @@ namespace Zalvevel.Saber.ESI
                   default:
                     // Only "Component Definition" and "Function Architecture" are accepted. Any
                     // other DocumentType throws.
-                    throw new Exception(String.Format(Vec_ProcessDocumentVersion_Unknown__0__in__1__of__2_, nodeValue, documentVersion, m_reader.Value));
+                    throw new Exception(String.Format(Vec_ProcessDocumentVersion_Unknown__0__in__1__of__2_, nodeName, documentVersion, m_reader.Value));
                 }
                 break;
               case "DocumentNumber":
@@ -2347,7 +2334,7 @@ namespace Zalvevel.Saber.ESI
             WriteXml(m_reader.Value ?? "");
             break;
           case XmlNodeType.EndElement:
-            nodeValue = null;
+            nodeName = null;
             m_depth--;
             if (!endElementPunctuationMarkPending)
               Indent(m_depth);
@@ -2418,7 +2405,7 @@ namespace Zalvevel.Saber.ESI
         throw new Exception(String.Format(Vec_Required_id_attribute_is_missing_in__0__, partVersion));
 
       string companyName = null;
-      string nodeValue = null;
+      string nodeName = null;
       string partVersionNumber = null;
       string partNumber = null;
       string primaryPartType = null;
@@ -2438,7 +2425,7 @@ namespace Zalvevel.Saber.ESI
               WriteLineXml();
               endElementPunctuationMarkPending = false;
             }
-            nodeValue = m_reader.Name;
+            nodeName = m_reader.Name;
             switch (m_reader.Name)
             {
               case "CompanyName":
@@ -2501,7 +2488,7 @@ namespace Zalvevel.Saber.ESI
             }
             break;
           case XmlNodeType.Text:
-            switch (nodeValue)
+            switch (nodeName)
             {
               case "CompanyName":
                 companyName = m_reader.Value;
@@ -2519,7 +2506,7 @@ namespace Zalvevel.Saber.ESI
             WriteXml(m_reader.Value ?? "");
             break;
           case XmlNodeType.EndElement:
-            nodeValue = null;
+            nodeName = null;
             m_depth--;
             if (!endElementPunctuationMarkPending)
               Indent(m_depth);
@@ -2555,9 +2542,9 @@ namespace Zalvevel.Saber.ESI
     public void ReadVec(StreamReader p_VecStream, CellDesign p_Design)
     {
       m_design = p_Design;
-      // Same role as endElementPunctuationMarkPending: the VecContent start tag is written without
+      // As in the Process methods: the VecContent start tag is written without
       // a newline, and a newline is added when the first child element starts.
-      bool vecContentIsNotProcessed = false;
+      bool endElementPunctuationMarkPending = false;
       // The compiled settings are reused by later calls on this instance.
       if (m_schemaSettings == null)
         InitVecSchema();
@@ -2571,13 +2558,13 @@ namespace Zalvevel.Saber.ESI
           switch (m_reader.NodeType)
           {
             case XmlNodeType.Element:
-              if (vecContentIsNotProcessed)
+              if (endElementPunctuationMarkPending)
               {
                 WriteLineXml();
-                vecContentIsNotProcessed = false;
+                endElementPunctuationMarkPending = false;
               }
 
-              var nodeValue = m_reader.Name;
+              var nodeName = m_reader.Name;
               switch (m_reader.Name)
               {
                 case "vec:VecContent":
@@ -2598,7 +2585,7 @@ namespace Zalvevel.Saber.ESI
                   // Children of VecContent are indented one level. The matching EndElement case
                   // below brings the depth back down.
                   m_depth = 1;
-                  vecContentIsNotProcessed = true;
+                  endElementPunctuationMarkPending = true;
                   m_reader.MoveToElement();
                   break;
                 case "CustomProperty":
@@ -2622,7 +2609,7 @@ namespace Zalvevel.Saber.ESI
                   ProcessPartVersion();
                   break;
                 default:
-                  throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, nodeValue, m_reader.Name));
+                  throw new Exception(String.Format(Vec__0__contains_unrecognized_element___1_, nodeName, m_reader.Name));
               }
               break;
             case XmlNodeType.Text:
