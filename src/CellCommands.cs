@@ -99,8 +99,8 @@ namespace Zalvevel.Saber.ESI
 
         private static void DesignCommand(string[] p_Wargv)
         {
-            // The bare numbers suggest WrongNumberArgs counts argv[0]. Here at least the command
-            // name and an option are required.
+            // WrongNumberArgs counts argv[0], so at least the command name and an option are
+            // required.
             if (ArgChecking.WrongNumberArgs(2, p_Wargv))
                 throw new Exception("wrong # args: should be \"cell:Design option ?arg ...?\"");
 
@@ -150,19 +150,19 @@ namespace Zalvevel.Saber.ESI
                                                                   "component, functionArchitecture, hierarchicalModel, model or netlist",
                                                                   p_Wargv[3]));
                         }
-                        // Design.Values is a non-generic collection, so Cast<Object> is needed
-                        // before LINQ. Every value is expected to be a CellDefinition, and any
-                        // other value fails the cast.
-                        AimComp.SetResult(AimComp.MergeList(GetDesignByUid(p_Wargv[2]).Design.Values.Cast<Object>().
-                            Where(definition => ((CellDefinition)definition).CellType == typeEnum).Select(definition =>
-                                ((CellDefinition)definition).UniqId).ToArray()));
+                        // Design.Values is a non-generic collection, so Cast is needed before
+                        // LINQ. Every value is expected to be a CellDefinition, and any other
+                        // value fails the cast.
+                        AimComp.SetResult(AimComp.MergeList(GetDesignByUid(p_Wargv[2]).Design.Values.Cast<CellDefinition>().
+                            Where(definition => definition.CellType == typeEnum).Select(definition =>
+                                definition.UniqId).ToArray()));
                     }
                     else
                     {
                         // With no type filter, the uids of every definition in the design are
                         // returned, in the collection's own order.
                         AimComp.SetResult(AimComp.MergeList(GetDesignByUid(p_Wargv[2]).
-                            Design.Values.Cast<Object>().Select(definition => ((CellDefinition)definition).UniqId).
+                            Design.Values.Cast<CellDefinition>().Select(definition => definition.UniqId).
                             ToArray()));
                     }
 
@@ -201,8 +201,8 @@ namespace Zalvevel.Saber.ESI
                     // Returns an empty list when the definition has no instances. Only missing
                     // uids raise errors.
                     AimComp.SetResult(AimComp.MergeList(GetElementByUid<CellDefinition>(p_Wargv[2],
-                         p_Wargv[3]).CellInstances.Values.Cast<Object>()
-                        .Select(instance => ((CellDefinition.CellInstance)instance).UniqId)
+                         p_Wargv[3]).CellInstances.Values.Cast<CellDefinition.CellInstance>()
+                        .Select(instance => instance.UniqId)
                         .ToArray()));
                     break;
 
@@ -217,22 +217,22 @@ namespace Zalvevel.Saber.ESI
                     if (ArgChecking.WrongNumberArgs(4, p_Wargv, 4))
                         throw new Exception("wrong # args: should be \"cell:Definition getPortUids designUid definitionUid\"");
 
-                    AimComp.SetResult(AimComp.MergeList(GetElementByUid<CellDefinition>(p_Wargv[2], p_Wargv[3]).Ports.Values.Cast<Object>()
-                        .Select(port => ((CellDefinition.Port)port).UniqId).ToArray()));
+                    AimComp.SetResult(AimComp.MergeList(GetElementByUid<CellDefinition>(p_Wargv[2], p_Wargv[3]).Ports.Values.Cast<CellDefinition.Port>()
+                        .Select(port => port.UniqId).ToArray()));
                     break;
 
                 case "getShellUids":
                     if (ArgChecking.WrongNumberArgs(4, p_Wargv, 4))
                         throw new Exception("wrong # args: should be \"cell:Definition getShellUids designUid definitionUid\"");
-                    AimComp.SetResult(AimComp.MergeList(GetElementByUid<CellDefinition>(p_Wargv[2], p_Wargv[3]).Shells.Values.Cast<Object>()
-                        .Select(shell => ((CellDefinition.Shell)shell).UniqId).ToArray()));
+                    AimComp.SetResult(AimComp.MergeList(GetElementByUid<CellDefinition>(p_Wargv[2], p_Wargv[3]).Shells.Values.Cast<CellDefinition.Shell>()
+                        .Select(shell => shell.UniqId).ToArray()));
                     break;
 
                 case "getSignalUids":
                     if (ArgChecking.WrongNumberArgs(4, p_Wargv, 4))
                         throw new Exception("wrong # args: should be \"cell:Definition getSignalUids designUid definitionUid\"");
-                    AimComp.SetResult(AimComp.MergeList(GetElementByUid<CellDefinition>(p_Wargv[2], p_Wargv[3]).Signals.Values.Cast<Object>()
-                        .Select(signal => ((CellDefinition.Signal)signal).UniqId).ToArray()));
+                    AimComp.SetResult(AimComp.MergeList(GetElementByUid<CellDefinition>(p_Wargv[2], p_Wargv[3]).Signals.Values.Cast<CellDefinition.Signal>()
+                        .Select(signal => signal.UniqId).ToArray()));
                     break;
 
                 case "getVersion":
@@ -273,8 +273,8 @@ namespace Zalvevel.Saber.ESI
                     if (ArgChecking.WrongNumberArgs(4, p_Wargv, 4))
                         throw new Exception("wrong # args: should be \"cell:Instance getPortInstanceUids designUid instanceUid\"");
 
-                    AimComp.SetResult(AimComp.MergeList(GetElementByUid<CellDefinition.CellInstance>(p_Wargv[2], p_Wargv[3]).PortInstances.Values.Cast<Object>()
-                        .Select(portInstance => ((CellDefinition.PortInstance)portInstance).UniqId).ToArray()));
+                    AimComp.SetResult(AimComp.MergeList(GetElementByUid<CellDefinition.CellInstance>(p_Wargv[2], p_Wargv[3]).PortInstances.Values.Cast<CellDefinition.PortInstance>()
+                        .Select(portInstance => portInstance.UniqId).ToArray()));
                     break;
 
                 case "getReferenceDesignator":
@@ -312,8 +312,8 @@ namespace Zalvevel.Saber.ESI
                     if (ArgChecking.WrongNumberArgs(4, p_Wargv, 4))
                         throw new Exception("wrong # args: should be \"cell:Signal getPortInstanceUids designUid signalUid\"");
 
-                    AimComp.SetResult(AimComp.MergeList(GetElementByUid<CellDefinition.Signal>(p_Wargv[2], p_Wargv[3]).PortInstances.Values.Cast<Object>()
-                        .Select(portInstance => ((CellDefinition.PortInstance)portInstance).UniqId).ToArray()));
+                    AimComp.SetResult(AimComp.MergeList(GetElementByUid<CellDefinition.Signal>(p_Wargv[2], p_Wargv[3]).PortInstances.Values.Cast<CellDefinition.PortInstance>()
+                        .Select(portInstance => portInstance.UniqId).ToArray()));
                     break;
                 default:
                     throw new Exception(String.Format("bad option \"{0}\": must be getName or getPortInstanceUids", p_Wargv[1]));
