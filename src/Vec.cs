@@ -547,7 +547,6 @@ namespace Zalvevel.Saber.ESI
     void ProcessEEComponentSpecification()
     {
       bool endElementPunctuationMarkPending = false;
-      string nodeName = null;
       // ProcessSpecification raised the depth before calling here, so the Specification's own end
       // tag brings the depth back to one below the entry value. That end tag is consumed here.
       int l_DepthAtStart = m_depth - 1; // -1 to include the depth of the Specification tag
@@ -563,7 +562,6 @@ namespace Zalvevel.Saber.ESI
               WriteLineXml();
               endElementPunctuationMarkPending = false;
             }
-            nodeName = m_reader.Name;
             switch (m_reader.Name)
             {
               case "Identification":
@@ -597,7 +595,6 @@ namespace Zalvevel.Saber.ESI
             WriteXml(m_reader.Value ?? "");
             break;
           case XmlNodeType.EndElement:
-            nodeName = null;
             m_depth--;
             if (!endElementPunctuationMarkPending)
               Indent(m_depth);
@@ -1802,7 +1799,6 @@ namespace Zalvevel.Saber.ESI
     void ProcessSignalSpecification()
     {
       bool l_EndElementPunctuationMarkPending = false;
-      string l_NodeName = null;
       int l_DepthAtStart = m_depth - 1; // -1 to include the depth of the Specification tag
       string l_SignalSpecification = m_reader.Name;
 
@@ -1816,7 +1812,6 @@ namespace Zalvevel.Saber.ESI
               WriteLineXml();
               l_EndElementPunctuationMarkPending = false;
             }
-            l_NodeName = m_reader.Name;
             switch (m_reader.Name)
             {
               case "Identification":
@@ -1847,7 +1842,6 @@ namespace Zalvevel.Saber.ESI
             WriteXml(m_reader.Value ?? "");
             break;
           case XmlNodeType.EndElement:
-            l_NodeName = null;
             m_depth--;
             if (!l_EndElementPunctuationMarkPending)
               Indent(m_depth);
@@ -1877,7 +1871,6 @@ namespace Zalvevel.Saber.ESI
     void ProcessConnectionSpecification()
     {
       bool l_EndElementPunctuationMarkPending = false;
-      string l_NodeName = null;
       int l_DepthAtStart = m_depth - 1; // -1 to include the depth of the Specification tag
       string l_ConnectionSpecification = m_reader.Name;
 
@@ -1891,7 +1884,6 @@ namespace Zalvevel.Saber.ESI
               WriteLineXml();
               l_EndElementPunctuationMarkPending = false;
             }
-            l_NodeName = m_reader.Name;
             switch (m_reader.Name)
             {
               case "Identification":
@@ -1926,7 +1918,6 @@ namespace Zalvevel.Saber.ESI
             WriteXml(m_reader.Value ?? "");
             break;
           case XmlNodeType.EndElement:
-            l_NodeName = null;
             m_depth--;
             if (!l_EndElementPunctuationMarkPending)
               Indent(m_depth);
@@ -1954,7 +1945,6 @@ namespace Zalvevel.Saber.ESI
     void ProcessPartUsageSpecification()
     {
       bool l_EndElementPunctuationMarkPending = false;
-      string l_NodeName = null;
       int l_DepthAtStart = m_depth - 1; // -1 to include the depth of the Specification tag
       string l_PartUsageSpecification = m_reader.Name;
 
@@ -1968,7 +1958,6 @@ namespace Zalvevel.Saber.ESI
               WriteLineXml();
               l_EndElementPunctuationMarkPending = false;
             }
-            l_NodeName = m_reader.Name;
             switch (m_reader.Name)
             {
               case "Identification":
@@ -2000,7 +1989,6 @@ namespace Zalvevel.Saber.ESI
             WriteXml(m_reader.Value ?? "");
             break;
           case XmlNodeType.EndElement:
-            l_NodeName = null;
             m_depth--;
             if (!l_EndElementPunctuationMarkPending)
               Indent(m_depth);
